@@ -5,10 +5,6 @@ using Talvivel;
 
 namespace TORTEVIO
 {
-	#region Delegates
-	internal delegate void GetProcessListDelegate([MarshalAs(UnmanagedType.Struct)] VV_PROCESS_INFO p, IntPtr lParam);
-	#endregion
-
     //===============================================================================
     // CVVProcessList class
     //===============================================================================
