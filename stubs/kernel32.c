@@ -1,8 +1,9 @@
 /* Stand-in for what the code imports from Windows' kernel32.dll and Mono lacks: named events
  * shared between processes, and LoadLibrary, FreeLibrary, SetProcessShutdownParameters.
- * An event is a file in $VV_EVENT_DIR (else /tmp/vvagent/events), named after the event with '\'
- * and '/' turned into '_', holding "<state> <pulse count>"; writers and readers lock it with
- * flock, as stubs/agent does. A waiter wakes when the state is set or the count moves. */
+ * An event is a file in $VV_EVENT_DIR (else /tmp/vvagent/events), named after the event without
+ * its Global\ or Local\ prefix (this machine has one namespace) and with '\' and '/' turned into
+ * '_', holding "<state> <pulse count>"; writers and readers lock it with flock, as stubs/agent
+ * does. A waiter wakes when the state is set or the count moves. */
 #include <dlfcn.h>
 #include <fcntl.h>
 #include <pthread.h>
@@ -71,6 +72,8 @@ int CreateEvent(int attributes, int manualReset, int initialState, const char *n
     if (!dir || !*dir)
         dir = "/tmp/vvagent/events";
     mkdir(dir, 0777);
+    if (name && (strncmp(name, "Global\\", 7) == 0 || strncmp(name, "Local\\", 6) == 0))
+        name = strchr(name, '\\') + 1;
     if (name)
         snprintf(file, sizeof file, "%s", name);
     else

@@ -99,18 +99,20 @@ static int write_procs(Proc *p, int n)
 
 static int write_state(const char *name, unsigned a, unsigned b, int two)
 {
-    char path[4096];
+    char path[4096], tmp[4200];
     snprintf(path, sizeof path, "%s/.vsmp", agent_dir());
     mkdir(path, 0755);
     state_path(name, path, sizeof path);
-    FILE *f = fopen(path, "w");
+    snprintf(tmp, sizeof tmp, "%s.%d", path, (int)getpid());
+    FILE *f = fopen(tmp, "w");
     if (!f)
         return VVERR_FAILED;
     if (two)
         fprintf(f, "%u %u\n", a, b);
     else
         fprintf(f, "%u\n", a);
-    return fclose(f) == 0 ? VVERR_OK : VVERR_FAILED;
+    fclose(f);
+    return rename(tmp, path) == 0 ? VVERR_OK : VVERR_FAILED;
 }
 
 /* Only this machine is reached: localhost, 127.0.0.1 or its own name; no traffic goes out. */

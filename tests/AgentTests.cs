@@ -36,7 +36,7 @@ namespace Tests
 
 			agent.connectionInfo = new ConnectionInfo();
 			Assert.Equal((uint)vverrors.VVERR_OK, agent.testConnection());
-			Directory.Delete(StandInAgent.Dir, true);
+			StandInAgent.Remove();
 			Assert.Equal(vverrors.VVERR_CONNECT_FAILED, agent.testConnection());
 		}
 
@@ -81,7 +81,7 @@ namespace Tests
 		public void ConfigurationWithoutGlobalFileFailsAndCannotSave()
 		{
 			StandInAgent.Setup();
-			File.Delete(Path.Combine(StandInAgent.Dir, "Global.vvc"));
+			File.Delete(Path.Combine(StandInAgent.Dir, "global.vvc"));
 			Agent agent = new Agent();
 			AgentConfiguration configuration = agent.Configuration;
 			Assert.NotEqual(0, agent.LastError);
@@ -106,7 +106,7 @@ namespace Tests
 			Assert.False(Task.isValidName("a/b"));
 			Assert.False(Task.isValidName(""));
 
-			Directory.Delete(StandInAgent.Dir, true);
+			StandInAgent.Remove();
 			Assert.Throws<ApplicationException>(() => agent.taskList.load(true));
 		}
 

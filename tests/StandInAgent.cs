@@ -15,6 +15,7 @@ namespace Tests
 	{
 		public static readonly string Root = Path.Combine(Path.GetTempPath(), "vvagent-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		public static readonly string Dir = Path.Combine(Root, "data");
+		public static readonly string BrowserLog = Path.Combine(Root, "browser.log");
 		static readonly string script = findScript();
 
 		static StandInAgent()
@@ -22,6 +23,8 @@ namespace Tests
 			Environment.SetEnvironmentVariable("VV_AGENT_DIR", Dir);
 			Environment.SetEnvironmentVariable("VV_EVENT_DIR", Path.Combine(Root, "events"));
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+			Environment.SetEnvironmentVariable("VV_BROWSER_LOG", BrowserLog);
+			Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(script) + ":" + Environment.GetEnvironmentVariable("PATH"));
 		}
 
 		static string findScript()
@@ -35,9 +38,18 @@ namespace Tests
 		/// <summary>A new agent directory with Global.vvc and these tasks.</summary>
 		public static void Setup(params string[] tasks)
 		{
-			if (Directory.Exists(Dir))
-				Directory.Delete(Dir, true);
+			Remove();
 			Run("setup " + string.Join(" ", tasks));
+		}
+
+		/// <summary>Takes the agent's directory away at once, so that the agent is not reachable.</summary>
+		public static void Remove()
+		{
+			if (!Directory.Exists(Dir))
+				return;
+			string gone = Dir + "-" + Guid.NewGuid();
+			Directory.Move(Dir, gone);
+			Directory.Delete(gone, true);
 		}
 
 		public static string Run(string arguments)

@@ -73,8 +73,8 @@ namespace Maestro
 			}
 
 			icons = new ArrayList();
-			notificationHandler = new NotificationHandler(new NotificationHandler.DelSetNotification(this.SetNotificationStatus));
-			balloonHandler = new BalloonHandler(new BalloonHandler.DelSetBalloon(this.SetBalloonStatus));
+			notificationHandler = new NotificationHandler(this.SetNotificationStatus);
+			balloonHandler = new BalloonHandler(this.SetBalloonStatus);
 			settings = new Settings();
 			networkHandler = new Handlers.NetworkHandler(settings);
 			powerMessageHandler = new Handlers.PowerMessageHandler(settings);
@@ -538,9 +538,9 @@ namespace Maestro
 						this.backupStatusHandler.HandleProcessStatus();
 						break;
 					case NotificationStatus.AGENT_READY:
-						// Ignore means no job result is on record. Any recorded result keeps its
-						// own icon and tooltip instead of the plain ready state.
-						if(this.backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.Ignore) //Agent status lido com sucesso
+						// COMPLETED means the last pass found no job result to report. Any other
+						// result keeps its own icon and tooltip instead of the plain ready state.
+						if(this.backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.COMPLETED) //Agent status lido com sucesso
 							return;
 
 						if(iconStatus != IconStatus.READY)
@@ -604,7 +604,7 @@ namespace Maestro
 					case NotificationStatus.CONNECTED:
 						// A recorded job result or running jobs take precedence, so connectivity
 						// changes do not overwrite their icon or tooltip.
-						if (backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.Ignore || processHandler.ProcessesRunning)
+						if (backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.COMPLETED || processHandler.ProcessesRunning)
 							return;
 
 						if( (iconStatus != IconStatus.READY) && processHandler.AgentRunning)
@@ -619,7 +619,7 @@ namespace Maestro
 						}
 						break;
 					case NotificationStatus.DISCONNECTED:
-						if (backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.Ignore || processHandler.ProcessesRunning)
+						if (backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.COMPLETED || processHandler.ProcessesRunning)
 							return;
 
 						if (!processHandler.AgentRunning)

@@ -101,6 +101,15 @@ namespace Maestro
     }
 
     /// <summary>
+    /// Network state passed to the agent.
+    /// </summary>
+    public enum NetworkState
+    {
+        NETWORK_DOWN = 0,
+        NETWORK_UP = 1
+    }
+
+    /// <summary>
     /// Format of the tooltip messages.
     /// </summary>
     public enum TooltipFormat

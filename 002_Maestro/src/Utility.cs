@@ -379,7 +379,7 @@ namespace Maestro
                 startInfo.CreateNoWindow = false;
                 startInfo.FileName = "iexplore";
                 startInfo.Arguments = url;
-                Process.Start(startInfo);
+                System.Diagnostics.Process.Start(startInfo);
             }
             catch (Exception)
             {

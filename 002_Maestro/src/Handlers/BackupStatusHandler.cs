@@ -119,7 +119,7 @@ namespace Maestro.Handlers
                         if (jobStatus != null)
                         {
                             // Precedence across tasks: FAILED stops at once, CANCELLED outranks
-                            // every later result, and WARNING stops the overdue check. Any other
+                            // every later result, and COMPLETED_WITH_ERRORS stops the overdue check. Any other
                             // result falls through to the age test.
                             switch (jobStatus.result)
                             {
@@ -146,7 +146,7 @@ namespace Maestro.Handlers
 
                                     if (jobStatus.errors > 0)
                                     {
-                                        status = JobStatus.ResultType.WARNING;
+                                        status = JobStatus.ResultType.COMPLETED_WITH_ERRORS;
                                     }
 
                                     break;
@@ -154,8 +154,8 @@ namespace Maestro.Handlers
 
                             // The age test also runs for a task with a cancelled status that falls
                             // through here. It can turn an earlier OVERDUE into a later state, but
-                            // a WARNING is kept.
-                            if (status != JobStatus.ResultType.WARNING)
+                            // COMPLETED_WITH_ERRORS is kept.
+                            if (status != JobStatus.ResultType.COMPLETED_WITH_ERRORS)
                             {
                                 DateTime backupTime = jobStatus.getDateTime();
                                 DateTime now = DateTime.Now;
@@ -173,7 +173,7 @@ namespace Maestro.Handlers
 
                     // These branches decide which single notice the pass raises. If nothing is
                     // wrong, only AGENT_READY is sent, with no balloon.
-                    if (status == JobStatus.ResultType.WARNING)
+                    if (status == JobStatus.ResultType.COMPLETED_WITH_ERRORS)
                     {
                         Balloon(BalloonStatus.BACKUP_WITH_ERRORS);
                         Notification(NotificationStatus.BACKUP_WITH_ERRORS);
@@ -359,14 +359,14 @@ namespace Maestro.Handlers
                 case JobStatus.ResultType.COMPLETED:
                     if (jobStatus.errors > 0)
                     {
-                        status = JobStatus.ResultType.WARNING;
+                        status = JobStatus.ResultType.COMPLETED_WITH_ERRORS;
                     }
                     break;
             }
 
-            // Status was reset to COMPLETED by the caller, so WARNING here can only come from
+            // Status was reset to COMPLETED by the caller, so COMPLETED_WITH_ERRORS here can only come from
             // errors in this completed job.
-            if (status == JobStatus.ResultType.WARNING)
+            if (status == JobStatus.ResultType.COMPLETED_WITH_ERRORS)
             {
                 if (isBackup)
                 {

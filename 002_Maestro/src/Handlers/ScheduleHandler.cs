@@ -108,8 +108,8 @@ namespace Maestro.Handlers
         /// 0 on failure.</returns>
         private int HandleAgentRequest()
         { 
-            TORTEVIO.JobAction missedAction = TORTEVIO.JobAction.VV_SCHED_IGNORE_JOB;
-            TORTEVIO.JobAction failedAction = TORTEVIO.JobAction.VV_SCHED_IGNORE_JOB;
+            TORTEVIO.JobAction missedAction = TORTEVIO.JobAction.IGNORE_MISS_FAIL;
+            TORTEVIO.JobAction failedAction = TORTEVIO.JobAction.IGNORE_MISS_FAIL;
             uint uiMissedCount = 0;
             uint uiFailedCount = 0;
             int hVsmp = 0;
@@ -154,13 +154,13 @@ namespace Maestro.Handlers
                         {
                             sMsg = string.Format(Utility.GetString("#log_handle_missed_jobs"), uiMissedCount);
                             Utility.LogMessage(Verbose, sMsg);
-                            missedAction = TORTEVIO.JobAction.VV_SCHED_RUN_JOB; // run the backups
+                            missedAction = TORTEVIO.JobAction.DO_MISS_FAIL; // run the backups
                         }
                         else 
                         {
                             sMsg = string.Format(Utility.GetString("#log_ignore_missed_jobs"), uiMissedCount);
                             Utility.LogMessage(Verbose, sMsg);
-                            missedAction = TORTEVIO.JobAction.VV_SCHED_IGNORE_JOB; // just remove them
+                            missedAction = TORTEVIO.JobAction.IGNORE_MISS_FAIL; // just remove them
                         }
 				    }
                     #endregion
@@ -188,13 +188,13 @@ namespace Maestro.Handlers
                         {
                             sMsg = string.Format(Utility.GetString("#log_handle_failed_jobs"), uiFailedCount);
                             Utility.LogMessage(Verbose, sMsg);
-                            failedAction = TORTEVIO.JobAction.VV_SCHED_RUN_JOB; // run the backups
+                            failedAction = TORTEVIO.JobAction.DO_MISS_FAIL; // run the backups
                         }
 						else 
 					    {
 						    sMsg = string.Format(Utility.GetString("#log_ignore_failed_jobs"), uiFailedCount);
                             Utility.LogMessage(Verbose, sMsg);
-                            failedAction = TORTEVIO.JobAction.VV_SCHED_IGNORE_JOB; // just remove them
+                            failedAction = TORTEVIO.JobAction.IGNORE_MISS_FAIL; // just remove them
                         }
 				    }
 
@@ -205,8 +205,8 @@ namespace Maestro.Handlers
                 }
 
                 // The result of the doMissFailJobs call does not affect this return value.
-                if( failedAction == TORTEVIO.JobAction.VV_SCHED_RUN_JOB
-                    || missedAction == TORTEVIO.JobAction.VV_SCHED_RUN_JOB)
+                if( failedAction == TORTEVIO.JobAction.DO_MISS_FAIL
+                    || missedAction == TORTEVIO.JobAction.DO_MISS_FAIL)
                     return 8;
                 else
                     return 9;
