@@ -5,8 +5,12 @@
  *     <token> <s|n|p|b> <value, with \\ and \n escaped>
  * Relative file names resolve in the agent's directory ($VV_AGENT_DIR), without regard to case.
  * Strings go back to the caller as VARIANT BSTRs. */
+#include <fcntl.h>
 #include <pthread.h>
 #include <stdint.h>
+#include <sys/mman.h>
+#include <sys/stat.h>
+#include <unistd.h>
 #include "stub.h"
 
 typedef struct { int token; char type; char *value; } Token;
@@ -77,18 +81,42 @@ static int parse(Proxy *p, FILE *f)
     return VVERR_OK;
 }
 
-static int load(int h, const char *name)
+/* Reads a whole file through mmap, which, unlike read(2), raises no inotify access event: Maestro
+ * watches the global file for access too, and on Linux its own reloads would else raise the next. */
+static char *read_file(const char *name, size_t *size)
 {
     char path[4096];
+    struct stat st;
+    resolve(agent_dir(), name, path, sizeof path);
+    int fd = open(path, O_RDONLY);
+    if (fd < 0)
+        return NULL;
+    char *text = NULL;
+    if (fstat(fd, &st) == 0 && (text = calloc(st.st_size + 1, 1)) != NULL && st.st_size > 0) {
+        void *m = mmap(NULL, st.st_size, PROT_READ, MAP_PRIVATE, fd, 0);
+        if (m != MAP_FAILED) {
+            memcpy(text, m, st.st_size);
+            munmap(m, st.st_size);
+        }
+    }
+    close(fd);
+    *size = text ? st.st_size : 0;
+    return text;
+}
+
+static int load(int h, const char *name)
+{
+    size_t size;
     Proxy *p = get(h);
     if (!p)
         return VVERR_NULL_HANDLE;
-    resolve(agent_dir(), name, path, sizeof path);
-    FILE *f = fopen(path, "r");
-    if (!f)
+    char *text = read_file(name, &size);
+    if (!text)
         return VVERR_FILE_NOT_EXISTS;
+    FILE *f = fmemopen(text, size + 1, "r");
     int r = parse(p, f);
     fclose(f);
+    free(text);
     return r;
 }
 
@@ -187,19 +215,12 @@ int vv_saveTaskDataLocally(int h, const char *name) { LOCKED(save(h, name)); }
 
 int vv_loadTaskDataContent(int h, int hVSMP, const char *name, void *content)
 {
-    char path[4096];
+    size_t size;
     if (hVSMP == 0)
         return VVERR_CONNECT_FAILED;
-    resolve(agent_dir(), name, path, sizeof path);
-    FILE *f = fopen(path, "r");
-    if (!f)
+    char *text = read_file(name, &size);
+    if (!text)
         return VVERR_FILE_NOT_EXISTS;
-    fseek(f, 0, SEEK_END);
-    long n = ftell(f);
-    char *text = calloc(n + 1, 1);
-    rewind(f);
-    n = fread(text, 1, n, f);
-    fclose(f);
     to_bstr(text, content);
     free(text);
     return VVERR_OK;

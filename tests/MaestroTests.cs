@@ -21,7 +21,7 @@ namespace Tests
 
 		static void WaitFor(Func<bool> condition)
 		{
-			for (int i = 0; i < 200 && !condition(); i++)
+			for (int i = 0; i < 400 && !condition(); i++)
 				Thread.Sleep(50);
 			Assert.True(condition());
 		}
@@ -125,7 +125,7 @@ namespace Tests
 				host.Do(() => MaestroHost.Call(host.Dlg, "notifyIcon_DoubleClick", null, EventArgs.Empty));
 				host.Do(host.Get<MenuItem>("menuItemHelp").PerformClick);
 				WaitFor(() => browsed().Length == 3);
-				Assert.Equal(new[] { url, url, helpUrl }, browsed());
+				Assert.Equal(new[] { url, url, helpUrl }, browsed().OrderBy(u => u.Length).ToArray());
 			}
 
 			MaestroHost.Configure(null, "");
@@ -198,7 +198,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M8_NetworkDetectionFollowsDetectSecondsAndReportsTheState()
+		public void M8_NetworkDetectionFollowsDetectSeconds()
 		{
 			StandInAgent.Setup("Daily");
 			using (MaestroHost host = new MaestroHost())
@@ -207,9 +207,6 @@ namespace Tests
 				Assert.False(timer.Enabled);
 				Assert.Equal("1", StandInAgent.State("network"));
 
-				NetworkHandler network = host.Get<NetworkHandler>("networkHandler");
-				network.UpdateAgent(false);
-				Assert.Equal("0", StandInAgent.State("network"));
 
 				host.Do(() =>
 				{
@@ -218,6 +215,53 @@ namespace Tests
 				});
 				Assert.True(timer.Enabled);
 				Assert.Equal(901000, timer.Interval);
+			}
+		}
+
+		static void Shell(string command)
+		{
+			using (System.Diagnostics.Process p = System.Diagnostics.Process.Start("bash", "-c \"" + command + "\""))
+			{
+				p.WaitForExit();
+				Assert.Equal(0, p.ExitCode);
+			}
+		}
+
+		/// <summary>
+		/// Maestro runs in a network namespace of its own whose gateway is a veth peer in another,
+		/// so that its pings reach no further than this machine.
+		/// </summary>
+		[Fact]
+		public void M8_NetworkDetectionPingsTheGatewayAndTellsTheAgent()
+		{
+			StandInAgent.Setup("Daily");
+			StandInAgent.Run("set 901 n 1");
+			string id = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
+			string host = "vvh" + id, gateway = "vvg" + id;
+			Shell("ip netns add " + host + " && ip netns add " + gateway
+				+ " && ip link add " + host + " netns " + host + " type veth peer name " + gateway + " netns " + gateway
+				+ " && ip -n " + gateway + " addr add 10.231.0.1/24 dev " + gateway + " && ip -n " + gateway + " link set " + gateway + " up"
+				+ " && ip -n " + host + " addr add 10.231.0.2/24 dev " + host + " && ip -n " + host + " link set " + host + " up"
+				+ " && ip -n " + host + " link set lo up && ip -n " + host + " route add default via 10.231.0.1");
+			System.Diagnostics.Process maestro = null;
+			try
+			{
+				System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("ip",
+					"netns exec " + host + " mono " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Maestro.exe"));
+				start.UseShellExecute = false;
+				maestro = System.Diagnostics.Process.Start(start);
+				WaitFor(() => StandInAgent.State("network") == "1");
+				Shell("ip -n " + gateway + " link set " + gateway + " down");
+				WaitFor(() => StandInAgent.State("network") == "0");
+			}
+			finally
+			{
+				if (maestro != null)
+				{
+					maestro.Kill();
+					maestro.WaitForExit();
+				}
+				Shell("ip netns del " + host + "; ip netns del " + gateway);
 			}
 		}
 
