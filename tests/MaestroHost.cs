@@ -110,7 +110,7 @@ namespace Tests
 					try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
 					catch (InvalidOperationException) { continue; }
 					foreach (Form f in forms)
-						if ((f is Maestro.MessageBox || f is DlgStatus) && !answered.Contains(f) && f.IsHandleCreated)
+						if (f is Maestro.MessageBox && !answered.Contains(f) && f.IsHandleCreated)
 						{
 							answered.Add(f);
 							f.Invoke(new Action(() =>

@@ -10,6 +10,7 @@ namespace Maestro
     public class MessageBox : Form
     {
         private FlowLayoutPanel buttonPanel;
+        protected TableLayoutPanel layout;
 
         public MessageBox(string title, string message, MessageBoxButtons buttons)
         {
@@ -49,7 +50,7 @@ namespace Maestro
             AcceptButton = (IButtonControl)buttonPanel.Controls[0];
             CancelButton = (IButtonControl)buttonPanel.Controls[buttonPanel.Controls.Count - 1];
 
-            TableLayoutPanel layout = new TableLayoutPanel();
+            layout = new TableLayoutPanel();
             layout.AutoSize = true;
             layout.ColumnCount = 1;
             layout.Controls.Add(label);
