@@ -194,6 +194,7 @@ namespace Tests
 				Assert.Equal("1", StandInAgent.State("network"));
 				Assert.False(((System.Windows.Forms.Timer)MaestroHost.Field(host.Dlg, "timerBackupStatus")).Enabled);
 				Assert.False(((System.Windows.Forms.Timer)MaestroHost.Field(host.Dlg, "timerSchedule")).Enabled);
+				Assert.False(((NotifyIcon)MaestroHost.Field(host.Dlg, "notifyIcon")).Visible);
 			}
 		}
 

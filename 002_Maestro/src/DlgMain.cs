@@ -386,9 +386,12 @@ namespace Maestro
 		private void menuItemExit_Click(object sender, System.EventArgs e)
 		{
 			// Reports the network as up to the agent before exiting, then stops the timers so no
-			// tick runs during shutdown.
+			// tick runs during shutdown. The tray icon goes while the message loop still runs:
+			// Application.Exit leaves the form undisposed, and a tray icon left to its finalizer
+			// (with a balloon shown) keeps the process from ending under Mono.
 			networkHandler.UpdateAgent(true);
 			StopTimers();
+			notifyIcon.Visible = false;
 			Utility.LogMessage(bVerbose,"#log_app_finished");
 			Application.Exit();
 		}
