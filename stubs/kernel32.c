@@ -26,7 +26,6 @@ typedef struct { char path[4096]; int manual; } Event;
 
 static Event events[MAXEVENTS];
 static int nevents;
-static unsigned shutdownLevel, shutdownFlags;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 static Event *get(int h)
@@ -143,9 +142,5 @@ intptr_t LoadLibrary(const char *name) { return (intptr_t)dlopen(name, RTLD_NOW)
 
 int FreeLibrary(intptr_t module) { return module == 0 || dlclose((void *)module) == 0; }
 
-int SetProcessShutdownParameters(unsigned level, unsigned flags)
-{
-    shutdownLevel = level;
-    shutdownFlags = flags;
-    return 1;
-}
+/* This machine has no shutdown order to set: the call succeeds. */
+int SetProcessShutdownParameters(unsigned level, unsigned flags) { return 1; }
