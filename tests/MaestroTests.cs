@@ -88,6 +88,10 @@ namespace Tests
 			using (MaestroHost host = new MaestroHost())
 			{
 				host.WaitForTooltip("Ready");
+				int resizes = 0;
+				host.Do(() => host.Dlg.Resize += (s, e) => resizes++);
+				Thread.Sleep(2000);
+				Assert.InRange(resizes, 0, 5);
 				System.Collections.ArrayList icons = host.Get<System.Collections.ArrayList>("icons");
 				Assert.Equal(3, icons.Count);
 				Assert.Same(icons[0], host.Get<NotifyIcon>("notifyIcon").Icon);

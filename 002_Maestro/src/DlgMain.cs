@@ -1169,11 +1169,14 @@ namespace Maestro
 
 		#region OnResize event handler
 		/// <summary>
-		/// Any resize, including restore from minimized, sends the form straight back to hidden.
+		/// Any resize that leaves the form not minimized, including restore from minimized, sends it
+		/// straight back to hidden. A resize of the minimized form is left alone: under Mono, hiding
+		/// it again raises the next resize, without end.
 		/// </summary>
 		private void DlgMain_Resize(object sender, EventArgs e)
 		{
-			hideDialog();
+			if(WindowState != FormWindowState.Minimized)
+				hideDialog();
 		}
 		#endregion
 
