@@ -310,6 +310,8 @@ namespace Tests
 				host.WaitForTooltip("1 backups running");
 				Assert.Equal("A backup has started.", host.Get<NotifyIcon>("notifyIcon").BalloonTipText);
 				Assert.Same(host.Get<System.Collections.ArrayList>("icons")[2], host.Get<NotifyIcon>("notifyIcon").Icon);
+				host.Do(host.Get<BackupStatusHandler>("backupStatusHandler").HandleAgentStatus);
+				Assert.Contains("1 backups running", host.Tooltip);
 
 				WriteStatus("Weekly", "RestoreStatus.xml", "COMPLETED", 0, DateTime.Now.AddHours(-1));
 				StandInAgent.Run("finish Daily FAILED");

@@ -542,8 +542,9 @@ namespace Maestro
 						break;
 					case NotificationStatus.AGENT_READY:
 						// COMPLETED means the last pass found no job result to report. Any other
-						// result keeps its own icon and tooltip instead of the plain ready state.
-						if(this.backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.COMPLETED) //Agent status lido com sucesso
+						// result, and running jobs, keep their own icon and tooltip instead of the plain
+						// ready state.
+						if(this.backupStatusHandler.Status != TORTEVIO.JobStatus.ResultType.COMPLETED || processHandler.ProcessesRunning) //Agent status lido com sucesso
 							return;
 
 						if(iconStatus != IconStatus.READY)
