@@ -310,6 +310,7 @@ namespace Tests
 				host.WaitForTooltip("1 backups running");
 				Assert.Equal("A backup has started.", host.Get<NotifyIcon>("notifyIcon").BalloonTipText);
 				Assert.Same(host.Get<System.Collections.ArrayList>("icons")[2], host.Get<NotifyIcon>("notifyIcon").Icon);
+				Assert.False((bool)host.Dlg.Invoke(new Func<bool>(() => Application.OpenForms.Cast<Form>().Any(f => f.InvokeRequired))));
 				host.Do(host.Get<BackupStatusHandler>("backupStatusHandler").HandleAgentStatus);
 				Assert.Contains("1 backups running", host.Tooltip);
 

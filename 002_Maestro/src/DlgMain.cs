@@ -523,12 +523,20 @@ namespace Maestro
 		/// <summary>
 		/// Maps a notification status to the tray icon, the tooltip and the text shown by the
 		/// status dialog. Icon index 0 is ready, 1 is offline and 2 is jobs running, matching the
-		/// load order in LoadVendorIcons. Exceptions are only logged.
+		/// load order in LoadVendorIcons. Exceptions are only logged. A call from another thread,
+		/// such as the agent event watcher's, runs on the form's thread: under Mono the tray icon
+		/// fails when another thread changes it.
 		/// </summary>
 		public void SetNotificationStatus(NotificationStatus status)
 		{
 			try
 			{
+				if(InvokeRequired)
+				{
+					Invoke(new NotificationHandler(SetNotificationStatus), status);
+					return;
+				}
+
 				string title = Utility.GetString("#product_title");
 				string message1 = string.Empty;
 				string message2 = string.Empty;
@@ -816,7 +824,7 @@ namespace Maestro
 		/// <summary>
 		/// Job balloons clear the title so only the message shows; the shutdown-prevention balloon
 		/// appends its own suffix to the product title. Failures are swallowed so a balloon error
-		/// never breaks the caller.
+		/// never breaks the caller. Like notifications, it runs on the form's thread.
 		/// </summary>
 		public void SetBalloonStatus(BalloonStatus status)
 		{
@@ -825,6 +833,12 @@ namespace Maestro
 
 			try
 			{
+				if(InvokeRequired)
+				{
+					Invoke(new BalloonHandler(SetBalloonStatus), status);
+					return;
+				}
+
 				switch (status)
 				{
 					case BalloonStatus.PREVENT_SHUTDOWN:
