@@ -4,10 +4,13 @@
  *     VVC <build version> <file version>
  *     <token> <s|n|p|b> <value, with \\ and \n escaped>
  * Relative file names resolve in the agent's directory ($VV_AGENT_DIR), without regard to case.
- * Strings go back to the caller as VARIANT BSTRs. */
+ * Strings go back to the caller as VARIANT BSTRs. A file is read under a shared lock (flock) and
+ * saved under an exclusive one, as stubs/agent writes it, so that a reader sees all of the old
+ * content or all of the new. */
 #include <fcntl.h>
 #include <pthread.h>
 #include <stdint.h>
+#include <sys/file.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
 #include <unistd.h>
@@ -92,7 +95,7 @@ static char *read_file(const char *name, size_t *size)
     if (fd < 0)
         return NULL;
     char *text = NULL;
-    if (fstat(fd, &st) == 0 && (text = calloc(st.st_size + 1, 1)) != NULL && st.st_size > 0) {
+    if (flock(fd, LOCK_SH) == 0 && fstat(fd, &st) == 0 && (text = calloc(st.st_size + 1, 1)) != NULL && st.st_size > 0) {
         void *m = mmap(NULL, st.st_size, PROT_READ, MAP_PRIVATE, fd, 0);
         if (m != MAP_FAILED) {
             memcpy(text, m, st.st_size);
@@ -102,6 +105,21 @@ static char *read_file(const char *name, size_t *size)
     close(fd);
     *size = text ? st.st_size : 0;
     return text;
+}
+
+/* Opens a file to be written whole: the exclusive lock comes before the old content goes. */
+static FILE *write_file(const char *name)
+{
+    char path[4096];
+    resolve(agent_dir(), name, path, sizeof path);
+    int fd = open(path, O_WRONLY | O_CREAT, 0666);
+    if (fd < 0)
+        return NULL;
+    if (flock(fd, LOCK_EX) != 0 || ftruncate(fd, 0) != 0) {
+        close(fd);
+        return NULL;
+    }
+    return fdopen(fd, "w");
 }
 
 static int load(int h, const char *name)
@@ -122,12 +140,10 @@ static int load(int h, const char *name)
 
 static int save(int h, const char *name)
 {
-    char path[4096];
     Proxy *p = get(h);
     if (!p)
         return VVERR_NULL_HANDLE;
-    resolve(agent_dir(), name, path, sizeof path);
-    FILE *f = fopen(path, "w");
+    FILE *f = write_file(name);
     if (!f)
         return VVERR_FAILED;
     fprintf(f, "VVC %s %d\n", p->build[0] ? p->build : "-", p->fileVersion);
@@ -228,11 +244,9 @@ int vv_loadTaskDataContent(int h, int hVSMP, const char *name, void *content)
 
 int vv_saveTaskDataFromContent(int h, int hVSMP, const char *name, const char *content)
 {
-    char path[4096];
     if (hVSMP == 0)
         return VVERR_CONNECT_FAILED;
-    resolve(agent_dir(), name, path, sizeof path);
-    FILE *f = fopen(path, "w");
+    FILE *f = write_file(name);
     if (!f)
         return VVERR_FAILED;
     fputs(content, f);
