@@ -79,6 +79,7 @@ namespace Tests
 			Assert.Contains("The settings could not be loaded", Assert.Single(dialogs));
 			host.Dispose();
 			Assert.True(host.Dlg.IsDisposed);
+			Assert.False(((NotifyIcon)MaestroHost.Field(host.Dlg, "notifyIcon")).Visible);
 		}
 
 		[Fact]
@@ -308,7 +309,8 @@ namespace Tests
 				host.WaitForTooltip("Ready");
 				StandInAgent.Run("backup Daily");
 				host.WaitForTooltip("1 backups running");
-				Assert.Equal("A backup has started.", host.Get<NotifyIcon>("notifyIcon").BalloonTipText);
+				// The start balloon follows the tooltip in a call of its own.
+				WaitFor(() => host.Get<NotifyIcon>("notifyIcon").BalloonTipText == "A backup has started.");
 				Assert.Same(host.Get<System.Collections.ArrayList>("icons")[2], host.Get<NotifyIcon>("notifyIcon").Icon);
 				Assert.False((bool)host.Dlg.Invoke(new Func<bool>(() => Application.OpenForms.Cast<Form>().Any(f => f.InvokeRequired))));
 				host.Do(host.Get<BackupStatusHandler>("backupStatusHandler").HandleAgentStatus);

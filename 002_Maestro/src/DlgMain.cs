@@ -371,6 +371,7 @@ namespace Maestro
 			{
 				string strMessage = Utility.GetString("#msgErrNotEnoughRights");
 				Utility.ShowDialog(string.Empty, strMessage, MessageBoxButtons.OK);
+				notifyIcon.Visible = false;
 				this.Close();
 			}
 			catch (Exception)
@@ -379,6 +380,7 @@ namespace Maestro
 				string strMessage = Utility.GetString("#msgErrLoadingSettings");
 
 				Utility.ShowDialog(title, strMessage, MessageBoxButtons.OK);
+				notifyIcon.Visible = false;
 				this.Close();
 			}
 		}
