@@ -86,7 +86,7 @@ namespace Tests
 			AgentConfiguration configuration = agent.Configuration;
 			Assert.NotEqual(0, agent.LastError);
 			Assert.False(configuration.IsLoaded);
-			Assert.Equal(-1, new AgentConfiguration(agent.connector).save());
+			Assert.Equal(-1, configuration.save());
 		}
 
 		[Fact]

@@ -93,7 +93,7 @@ namespace Tests
 	public class LoggerTests
 	{
 		[Fact]
-		public void WritesEveryExceptionOfTheChainToTheLogFile()
+		public void WritesTextAsItIsAndEveryExceptionOfTheChainToTheLogFile()
 		{
 			string file = Path.GetTempFileName();
 			foreach (TraceListener l in Trace.Listeners)
@@ -101,6 +101,8 @@ namespace Tests
 			Logger.Initialize(file);
 			try
 			{
+				Logger.WriteLine(TraceLevel.Error, "plain {text}");
+				Logger.WriteLineNow(TraceLevel.Error, "timed {text}");
 				Logger.Write(new InvalidOperationException("outer failure", new IOException("inner failure")));
 				Logger.Close();
 			}
@@ -113,6 +115,8 @@ namespace Tests
 				}
 			}
 			string text = File.ReadAllText(file);
+			Assert.Contains("plain {text}", text);
+			Assert.Contains(": timed {text}", text);
 			Assert.Contains("Exception: ", text);
 			Assert.True(text.IndexOf("outer failure") < text.IndexOf("inner failure"));
 		}

@@ -50,11 +50,11 @@ namespace TORTEVIO {
         }
 
         /// <summary>
-        /// Returns -1 when load was never called, since there is then no proxy to write through.
+        /// Returns -1 when no load has succeeded, since there is then nothing loaded to write.
         /// </summary>
         public int save() {
             lastError = 0;
-            if (pProxy != null) {
+            if (pbLoaded) {
                 // Power settings are pushed before the proxy writes the file so they end up in the
                 // saved data.
                 PowerManagementSettings.save();

@@ -96,7 +96,8 @@ namespace TORTEVIO
     {
       if (traceSwitch.Level >= level) 
       {
-        string content = string.Format(textPattern,args);
+        // With no arguments the text is used as it is, so braces in it are not format items.
+        string content = (args.Length == 0) ? textPattern : string.Format(textPattern,args);
         Trace.WriteLine(content);
       }
     }
@@ -130,7 +131,8 @@ namespace TORTEVIO
           content = textPattern;
         else
           content = string.Format(textPattern,args);
-        Logger.WriteLineNow(level, content);
+        // The cast calls the object form; a string would pick this method again.
+        Logger.WriteLineNow(level, (Object)content);
       }
     }
     #endregion

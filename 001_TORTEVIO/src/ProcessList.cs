@@ -182,6 +182,8 @@ namespace TORTEVIO
             try
             {
                 pArray.Clear();
+                // Marked first, so an agent event during the enumeration leaves it stale.
+                IsLoaded = true;
                 object thisObject = this;
                 GCHandle objHandle = GCHandle.Alloc(thisObject);
                 GetProcessListDelegate cbAddToProcList = new GetProcessListDelegate(callBack);
@@ -189,11 +191,10 @@ namespace TORTEVIO
                 hConnector = (int)pConnector.Handle;
                 status = VSMPConnector.vv_getProcessList((int)hConnector, cbAddToProcList, (IntPtr)objHandle);
                 objHandle.Free();
-
-                IsLoaded = true;
             }
             catch(Exception exc)
             {
+                IsLoaded = false;
                 Logger.Write(exc);
                 status = vverrors.VVERR_ERROR;
             }
@@ -252,7 +253,8 @@ namespace TORTEVIO
                 // RMM service starts the OnBackup.exe via WTSQueryUserToken/CreateProcessAsUser
                 // the Local namespace is different than the global namespace (since this is
                 // created in the OnBackup from the user's session and the agent)
-                hEvent = Events.CreateEvent(0,true,false,sEventName);
+                if (hEvent == 0)
+                    hEvent = Events.CreateEvent(0,true,false,sEventName);
 
                 bStopping = false;
 
@@ -307,11 +309,7 @@ namespace TORTEVIO
 		
 		protected System.Threading.Thread agentEventThread;
 		protected int hEvent;
-		/// <summary>
-		/// The field is static, so stopping one list's watcher also makes any other list's watcher
-		/// quit on its next wakeup.
-		/// </summary>
-		private static bool bStopping;
+		private bool bStopping;
 
         //===============================================================================
         // eventThread()

@@ -101,6 +101,7 @@ namespace TORTEVIO {
         public int load(bool force) {
             if (force || !bLoaded) {
                 pArray.Clear();  
+                bLoaded = false;
                 
                 // Throws ApplicationException rather than returning an error code when the
                 // directory is missing.
