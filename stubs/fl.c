@@ -84,8 +84,7 @@ static int parse(Proxy *p, FILE *f)
     return VVERR_OK;
 }
 
-/* Reads a whole file through mmap, which, unlike read(2), raises no inotify access event: Maestro
- * watches the global file for access too, and on Linux its own reloads would else raise the next. */
+/* Reads a whole file through mmap, which, unlike read(2), raises no inotify access event. */
 static char *read_file(const char *name, size_t *size)
 {
     char path[4096];

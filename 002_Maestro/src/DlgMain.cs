@@ -283,8 +283,7 @@ namespace Maestro
 			// 
 			this.globalVVCFileWatcher.EnableRaisingEvents = true;
 			this.globalVVCFileWatcher.Filter = "global.vvc";
-			this.globalVVCFileWatcher.NotifyFilter = ((System.IO.NotifyFilters)(((System.IO.NotifyFilters.Attributes | System.IO.NotifyFilters.LastWrite) 
-				| System.IO.NotifyFilters.LastAccess)));
+			this.globalVVCFileWatcher.NotifyFilter = System.IO.NotifyFilters.LastWrite;
 			this.globalVVCFileWatcher.SynchronizingObject = this;
 			this.globalVVCFileWatcher.Changed += new System.IO.FileSystemEventHandler(this.globalVVCFileWatcher_Changed);
 			// 
@@ -437,6 +436,7 @@ namespace Maestro
 		{
 			DlgStatus dlg = new DlgStatus(currentStatusMessage, state.BackupConsoleUrl);
 			dlg.ShowDialog();
+			dlg.Dispose();
 		}
 
 		private void timerNetwork_Tick(object sender, System.EventArgs e)

@@ -83,7 +83,6 @@ namespace Maestro
 
         private bool PingIPAddress(IPAddress address)
         {
-            // The Ping object is not disposed here.
             System.Net.NetworkInformation.Ping ping = new Ping();
             try
             {
@@ -104,6 +103,10 @@ namespace Maestro
                 // Exceptions count as unreachable and are only logged.
                 Utility.LogMessage(verbose, e.Message);
                 return false;
+            }
+            finally
+            {
+                ping.Dispose();
             }
         }
 

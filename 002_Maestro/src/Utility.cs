@@ -148,6 +148,7 @@ namespace Maestro
 
             dlgMsgBox = new MessageBox(sTitle, sMessage, buttons);
             result = dlgMsgBox.ShowDialog();
+            dlgMsgBox.Dispose();
 
             return result;
         }

@@ -92,15 +92,14 @@ namespace Maestro.Handlers
                 {
                     if( System.IntPtr.Size == 4 )
                     {
-                        // LParam carries flags; only an exact match with the logoff value counts
-                        // as logoff, not a combination.
-                        bLogOff = (m.LParam.ToInt32() == unchecked((int)ENDSESSION_LOGOFF));
+                        // LParam carries flags; the logoff flag counts alone or with others.
+                        bLogOff = ((m.LParam.ToInt32() & unchecked((int)ENDSESSION_LOGOFF)) != 0);
                     }
                     else
                     {
                         // On 64-bit the flag is compared unsigned, so the sign-extended 32-bit
                         // form is not used.
-                        bLogOff = (m.LParam.ToInt64() == (long)ENDSESSION_LOGOFF);
+                        bLogOff = ((m.LParam.ToInt64() & (long)ENDSESSION_LOGOFF) != 0);
                     }                   
                     
                     bShutDown = true;
