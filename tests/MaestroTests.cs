@@ -47,7 +47,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M1_StartsOnceForAnAdministratorAndLogsWithTheLogArgument()
+		public void StartsOnceForAnAdministratorAndLogsWithTheLogArgument()
 		{
 			StandInAgent.Setup("Daily");
 			MaestroHost.Configure(url, helpUrl);
@@ -70,7 +70,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M1_ClosesWithAnErrorWhenThePowerSettingsCannotBeRead()
+		public void ClosesWithAnErrorWhenThePowerSettingsCannotBeRead()
 		{
 			StandInAgent.Setup("Daily");
 			File.Delete(Path.Combine(StandInAgent.Dir, "global.vvc"));
@@ -83,7 +83,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M2_TrayShowsReadyUnreachableAndNetworkDown()
+		public void TrayShowsReadyUnreachableAndNetworkDown()
 		{
 			StandInAgent.Setup("Daily");
 			using (MaestroHost host = new MaestroHost())
@@ -116,7 +116,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M3_M4_LaunchAndHelpOpenTheirUrlsAndAreDisabledWithoutThem()
+		public void LaunchAndHelpOpenTheirUrlsAndAreDisabledWithoutThem()
 		{
 			StandInAgent.Setup("Daily");
 			File.Delete(StandInAgent.BrowserLog);
@@ -152,7 +152,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M5_StopProcessesAsksAndStopsTheRunningJobs()
+		public void StopProcessesAsksAndStopsTheRunningJobs()
 		{
 			StandInAgent.Setup("Daily");
 			using (MaestroHost host = new MaestroHost())
@@ -176,7 +176,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M6_StatusShowsTheCurrentMessageAndTheConsoleLink()
+		public void StatusShowsTheCurrentMessageAndTheConsoleLink()
 		{
 			StandInAgent.Setup("Daily");
 			MaestroHost.Configure(url, helpUrl);
@@ -189,7 +189,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M7_ExitTellsTheAgentTheNetworkIsUpAndStopsTheTimers()
+		public void ExitTellsTheAgentTheNetworkIsUpAndStopsTheTimers()
 		{
 			StandInAgent.Setup("Daily");
 			using (MaestroHost host = new MaestroHost())
@@ -204,7 +204,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M8_NetworkDetectionFollowsDetectSeconds()
+		public void NetworkDetectionFollowsDetectSeconds()
 		{
 			StandInAgent.Setup("Daily");
 			using (MaestroHost host = new MaestroHost())
@@ -238,7 +238,7 @@ namespace Tests
 		/// so that its pings reach no further than this machine.
 		/// </summary>
 		[Fact]
-		public void M8_NetworkDetectionPingsTheGatewayAndTellsTheAgent()
+		public void NetworkDetectionPingsTheGatewayAndTellsTheAgent()
 		{
 			StandInAgent.Setup("Daily");
 			StandInAgent.Run("set 901 n 1");
@@ -272,7 +272,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M9_MissedAndFailedBackupsAreAskedAboutAndTheAnswerSent()
+		public void MissedAndFailedBackupsAreAskedAboutAndTheAnswerSent()
 		{
 			StandInAgent.Setup("Daily");
 			ScheduleHandler schedule = new ScheduleHandler(LoadedSettings());
@@ -301,7 +301,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M10_JobProgressShowsRunningBackupsThenTheNewestResult()
+		public void JobProgressShowsRunningBackupsThenTheNewestResult()
 		{
 			StandInAgent.Setup("Daily", "Weekly");
 			using (MaestroHost host = new MaestroHost())
@@ -324,7 +324,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M10_ProcessHandlerCountsLaunchedJobsAndRaisesTheStartBalloonOnce()
+		public void ProcessHandlerCountsLaunchedJobsAndRaisesTheStartBalloonOnce()
 		{
 			StandInAgent.Setup("Daily", "Weekly");
 			List<NotificationStatus> notes = new List<NotificationStatus>();
@@ -349,7 +349,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M10_ProcessStatusReportsTheNewestResultOfAnyTask()
+		public void ProcessStatusReportsTheNewestResultOfAnyTask()
 		{
 			StandInAgent.Setup("Daily", "Weekly");
 			List<NotificationStatus> notes = new List<NotificationStatus>();
@@ -371,7 +371,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M11_LastBackupStatusRaisesFailedErrorsOverdueOrReady()
+		public void LastBackupStatusRaisesFailedErrorsOverdueOrReady()
 		{
 			StandInAgent.Setup("Daily", "Weekly");
 			List<NotificationStatus> notes = new List<NotificationStatus>();
@@ -397,7 +397,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M12_ShutdownIsAllowedAskedOrDeniedAsTheSettingsSay()
+		public void ShutdownIsAllowedAskedOrDeniedAsTheSettingsSay()
 		{
 			StandInAgent.Setup("Daily");
 			Settings settings = LoadedSettings();
@@ -437,7 +437,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M13_SleepIsDeniedWhileJobsRunWhenPreventSleepIsOn()
+		public void SleepIsDeniedWhileJobsRunWhenPreventSleepIsOn()
 		{
 			StandInAgent.Setup("Daily");
 			Settings settings = LoadedSettings();
@@ -460,7 +460,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M14_AChangedGlobalFileReloadsTheSettings()
+		public void AChangedGlobalFileReloadsTheSettings()
 		{
 			StandInAgent.Setup("Daily");
 			using (MaestroHost host = new MaestroHost())
@@ -475,7 +475,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void M15_AgentCultureChoosesTheCultureOfTheTexts()
+		public void AgentCultureChoosesTheCultureOfTheTexts()
 		{
 			StandInAgent.Setup("Daily");
 			RegistryKey key = Registry.LocalMachine.CreateSubKey(Const.regKeyAgent);
