@@ -28,14 +28,7 @@ namespace TORTEVIO
 		/// </summary>
 		public uint testConnection()
 		{
-			int status = 0;
-			uint result;
-
-			status = VSMPConnector.vv_testConnection((int)pConnector.Handle);
-
-			result = (uint)status;
-
-			return result;
+			return (uint)VSMPConnector.vv_testConnection(pConnector.Handle);
 		}
 
 		//===============================================================================

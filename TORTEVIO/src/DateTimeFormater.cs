@@ -16,8 +16,7 @@ namespace TORTEVIO
     /// get current DateTime format
     /// </summary>
     public static DateTimeFormatInfo getFormatInfo() {
-      DateTimeFormatInfo info = System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat;
-      return info;
+      return System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat;
     }  
  
 
@@ -26,16 +25,12 @@ namespace TORTEVIO
     /// </summary>
     public static string getDatePattern() {
 
-      DateTimeFormatInfo info = getFormatInfo();
-      string datePattern = info.ShortDatePattern;
-      return datePattern;
+      return getFormatInfo().ShortDatePattern;
     }
 
     public static string getDate(System.DateTime dtDate)
     {
-      string pattern = getDatePattern();
-      string sDate = dtDate.ToString(pattern);
-      return sDate;
+      return dtDate.ToString(getDatePattern());
     }
 
     /// <summary>
@@ -43,9 +38,7 @@ namespace TORTEVIO
     /// </summary>
     public static string getTimePattern() {
 
-      DateTimeFormatInfo info = getFormatInfo();
-      string timePattern = info.LongTimePattern;
-      return timePattern;
+      return getFormatInfo().LongTimePattern;
     }
     
     /// <summary>
@@ -55,29 +48,23 @@ namespace TORTEVIO
     /// </summary>
     public static string getShortTimePattern()
     {
-      DateTimeFormatInfo info = getFormatInfo();
-      string timePattern = info.LongTimePattern;
+      string timePattern = getFormatInfo().LongTimePattern;
       int nIndex = timePattern.IndexOf("ss")-1;
       if (nIndex >0)
       {
-        string timeStr = string.Format("{0}{1}", timePattern.Substring(0,nIndex), timePattern.Substring(nIndex+3));
-        timePattern = timeStr;
+        timePattern = string.Format("{0}{1}", timePattern.Substring(0,nIndex), timePattern.Substring(nIndex+3));
       }
       return timePattern;
     }
 
     public static string getTime(System.DateTime dtDate)
     {
-      string pattern = getTimePattern();
-      string sDate = dtDate.ToString(pattern);
-      return sDate;
+      return dtDate.ToString(getTimePattern());
     }
 
     public static string getShortTime(System.DateTime dtDate)
     {
-      string pattern = getShortTimePattern();
-      string sDate = dtDate.ToString(pattern);
-      return sDate;
+      return dtDate.ToString(getShortTimePattern());
     }
 
     /// <summary>
@@ -86,8 +73,7 @@ namespace TORTEVIO
     public static string getDateTimePattern() {
      
       // Short date and long time joined by a space, for example "M/d/yyyy h:mm:ss tt" under en-US.
-      string pattern = getDatePattern() + " " + getTimePattern();
-      return pattern;
+      return getDatePattern() + " " + getTimePattern();
     }
 
 
@@ -96,9 +82,7 @@ namespace TORTEVIO
     /// </summary>
     public static string getDateTime(DateTime dtDate) {
 
-      string pattern = getDateTimePattern();
-      string sDateTime = dtDate.ToString(pattern);
-      return sDateTime;
+      return dtDate.ToString(getDateTimePattern());
     }
 	}
 }

@@ -98,7 +98,7 @@ namespace TORTEVIO
             {
                 try
                 {
-                    status = VSMPConnector.vv_stopProcess((int)pConnector.Handle, nProcessId, false);
+                    status = VSMPConnector.vv_stopProcess(pConnector.Handle, nProcessId, false);
 
                     // Sleep for 1.5 seconds to allow time for the program to gracefully quit
                     System.Threading.Thread.Sleep(1500);
@@ -111,7 +111,7 @@ namespace TORTEVIO
                     // If we failed to stop with CTRL-C, lets try with CTRL-BREAK (part of this is for backwards compatibility
                     if (status != 1 || pProgress.statusMessage == null || pProgress.statusMessage == "" ||
                         pProgress.statusMessage.IndexOf("cancelled") == -1)
-                        status = VSMPConnector.vv_stopProcess((int)pConnector.Handle, nProcessId, true);
+                        status = VSMPConnector.vv_stopProcess(pConnector.Handle, nProcessId, true);
                 }
                 catch(Exception exc)
                 {
@@ -148,7 +148,7 @@ namespace TORTEVIO
             {
                 try
                 {
-                    status = VSMPConnector.vv_stopProcess((int)pConnector.Handle, nProcessId, false);
+                    status = VSMPConnector.vv_stopProcess(pConnector.Handle, nProcessId, false);
                 }
                 catch(Exception exc)
                 {
@@ -170,7 +170,7 @@ namespace TORTEVIO
             {
                 try
                 {
-                    status = VSMPConnector.vv_stopProcess((int)pConnector.Handle, nProcessId, true);
+                    status = VSMPConnector.vv_stopProcess(pConnector.Handle, nProcessId, true);
                 }
                 catch(Exception exc)
                 {

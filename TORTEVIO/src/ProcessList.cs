@@ -126,7 +126,7 @@ namespace TORTEVIO
             long status = 0;
             try
             {
-                status = VSMPConnector.vv_stopProcess((int)pConnector.Handle, process.processId, false);
+                status = VSMPConnector.vv_stopProcess(pConnector.Handle, process.processId, false);
                 if(status >= 0)
                     pArray.Remove(process);
                 return status;
@@ -184,12 +184,9 @@ namespace TORTEVIO
                 pArray.Clear();
                 // Marked first, so an agent event during the enumeration leaves it stale.
                 IsLoaded = true;
-                object thisObject = this;
-                GCHandle objHandle = GCHandle.Alloc(thisObject);
+                GCHandle objHandle = GCHandle.Alloc(this);
                 GetProcessListDelegate cbAddToProcList = new GetProcessListDelegate(callBack);
-                int hConnector = 0;
-                hConnector = (int)pConnector.Handle;
-                status = VSMPConnector.vv_getProcessList((int)hConnector, cbAddToProcList, (IntPtr)objHandle);
+                status = VSMPConnector.vv_getProcessList(pConnector.Handle, cbAddToProcList, (IntPtr)objHandle);
                 objHandle.Free();
             }
             catch(Exception exc)
@@ -320,7 +317,7 @@ namespace TORTEVIO
 
             try
             {
-                if (!hEvent.Equals(0) && hEvent != 0)
+                if (hEvent != 0)
                 {
                     while (true)
                     {

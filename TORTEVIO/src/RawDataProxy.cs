@@ -14,9 +14,7 @@ namespace TORTEVIO
 
 		public RawDataProxy()
 		{
-			int hTaskData = 0;
-			VTaskDataProxy.vv_createTaskDataProxy(ref hTaskData);
-			m_hTaskData = (int)hTaskData;
+			VTaskDataProxy.vv_createTaskDataProxy(ref m_hTaskData);
 		}
 
 		/// <summary>
@@ -26,7 +24,7 @@ namespace TORTEVIO
 		~RawDataProxy()
 		 {
 			 if (m_hTaskData != 0)
-				VTaskDataProxy.vv_deleteTaskDataProxy((int)m_hTaskData);
+				VTaskDataProxy.vv_deleteTaskDataProxy(m_hTaskData);
 		 }
 
 		//===============================================================================
@@ -35,7 +33,7 @@ namespace TORTEVIO
 		public int load(Connector theConnector, string fileName)
 		{
 			m_Connector = theConnector;
-			return VTaskDataProxy.vv_loadTaskData(m_hTaskData, (int)m_Connector.Handle, fileName);
+			return VTaskDataProxy.vv_loadTaskData(m_hTaskData, m_Connector.Handle, fileName);
 		}
 
 		//===============================================================================
@@ -52,7 +50,7 @@ namespace TORTEVIO
 		public int loadContent(Connector theConnector, string fileName, ref object fileContent)
 		{
 			m_Connector = theConnector;
-			return VTaskDataProxy.vv_loadTaskDataContent(m_hTaskData, (int)m_Connector.Handle, fileName, ref fileContent);
+			return VTaskDataProxy.vv_loadTaskDataContent(m_hTaskData, m_Connector.Handle, fileName, ref fileContent);
 		}
 
 		//===============================================================================
@@ -194,7 +192,7 @@ namespace TORTEVIO
 		public int createTaskData(Connector theConnector)
 		{
 			m_Connector = theConnector;
-			return VTaskDataProxy.vv_createTaskData(m_hTaskData, (int)m_Connector.Handle);
+			return VTaskDataProxy.vv_createTaskData(m_hTaskData, m_Connector.Handle);
 		}
 
 		//===============================================================================
@@ -211,7 +209,7 @@ namespace TORTEVIO
 		public int save(Connector theConnector, string fileName)
 		{
 			m_Connector = theConnector;
-			return VTaskDataProxy.vv_saveTaskData(m_hTaskData, (int)m_Connector.Handle, fileName);
+			return VTaskDataProxy.vv_saveTaskData(m_hTaskData, m_Connector.Handle, fileName);
 		}
 
 		//===============================================================================
@@ -229,7 +227,7 @@ namespace TORTEVIO
 		public int saveContent(Connector theConnector, string fileName, string fileContent)
 		{
 			m_Connector = theConnector;
-			return VTaskDataProxy.vv_saveTaskDataFromContent(m_hTaskData, (int)m_Connector.Handle, fileName, fileContent);
+			return VTaskDataProxy.vv_saveTaskDataFromContent(m_hTaskData, m_Connector.Handle, fileName, fileContent);
 		}
 	}
 }
