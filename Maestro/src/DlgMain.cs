@@ -321,7 +321,7 @@ namespace Maestro
 				globalVVCFileWatcher.Path = Utility.getAgentInstallDirectory();
 				// Asks Windows to shut this process down ahead of processes at lower levels, so it
 				// can still answer the end-session query while the agent's work is running.
-				Utility.SetProcessShutdownParameters(1022, 0);
+				Utility.SetProcessShutdownParameters(Const.nShutdownPriority, 0);
 
 				state = State.load();
 
@@ -906,7 +906,7 @@ namespace Maestro
 				notifyIcon.BalloonTipText = message;
 				// The 30 ms timeout is passed through, and Windows applies its own minimum display
 				// time to balloons.
-				notifyIcon.ShowBalloonTip(30);
+				notifyIcon.ShowBalloonTip(Const.balloonTipTimeout);
 			}
 			catch(Exception){}
 		}

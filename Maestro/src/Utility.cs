@@ -296,7 +296,7 @@ namespace Maestro
         /// <summary>
         /// Stop all the active jobs.
         /// </summary>
-        /// <returns>0 on success.</returns>
+        /// <returns>OK once the jobs were asked to stop; FAIL when an exception ended it.</returns>
         public static int StopProcesses()
         {
             long e;
@@ -338,13 +338,13 @@ namespace Maestro
             }
             catch (Exception)
             {
-                return 0;
+                return ReturnValues.FAIL;
             }
             finally
             {
                 connector.deleteLocalConnector();
             }
-            return 1;
+            return ReturnValues.OK;
         }
 
         /// <summary>
@@ -417,7 +417,7 @@ namespace Maestro
             String headerMessage;
 
             // Check if trimming is necessary.
-            if (buffer.Length < 63)
+            if (buffer.Length < Const.maxTooltipLength)
             {
                 // Check to see if the product name can be added
                 headerMessage = product;
@@ -431,28 +431,28 @@ namespace Maestro
                 }
 
                 // Only proceed if there is enough space to display the whole product name.
-                if (buffer.Length + headerMessage.Length <= 63)
+                if (buffer.Length + headerMessage.Length <= Const.maxTooltipLength)
                 {
                     buffer.Insert(0, headerMessage);
                 }
             }
 
             // Check to see if the status message can be appended.
-            if (buffer.Length < 63 && !String.IsNullOrEmpty(networkMessage))
+            if (buffer.Length < Const.maxTooltipLength && !String.IsNullOrEmpty(networkMessage))
             {
                 // New lines are necessary to separate the network status from 
                 // the tooltop message.
                 headerMessage = '\n' + networkMessage;
 
                 // Only proceed if there is enough space to display the whole network status message.
-                if (buffer.Length + headerMessage.Length <= 63)
+                if (buffer.Length + headerMessage.Length <= Const.maxTooltipLength)
                 {
                     buffer.Append(headerMessage);
                 }
             }
 
             // Trim if the message is longer than the allowable length
-            if (buffer.Length > 63)
+            if (buffer.Length > Const.maxTooltipLength)
             {
                 // 63 - 3 ("...") = 60
                 int totalCharsToTrim = buffer.Length - 60;

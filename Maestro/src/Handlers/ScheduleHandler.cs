@@ -77,10 +77,10 @@ namespace Maestro.Handlers
                 if( !hAgentWantsAttention.Equals(null) && hAgentWantsAttention != 0)
                 {
                     bAgentSaysToHandleEvents = false;
-                    // A zero timeout polls without blocking the caller; a result of 0 means the
+                    // A zero timeout polls without blocking the caller; WAIT_OBJECT_0 means the
                     // event was signalled.
                     res = TORTEVIO.Events.WaitForSingleObject(hAgentWantsAttention, 0);
-                    if(res == 0)
+                    if(res == Const.WAIT_OBJECT_0)
                     {
                         bAgentSaysToHandleEvents = true;
                         // Reset right away so one signal leads to one prompt, not one per poll.
@@ -103,9 +103,9 @@ namespace Maestro.Handlers
         /// 
         /// Handles an agent request for displaying a balloon or UI.
         /// </summary>
-        /// <returns>8 if a missed or failed job is to be run;
-        /// 9 if no job is to be run;
-        /// 0 on failure.</returns>
+        /// <returns>RUN_MISSED_FAILED_JOBS if a missed or failed job is to be run;
+        /// IGNORE_JOBS if no job is to be run;
+        /// FAIL on failure.</returns>
         private int HandleAgentRequest()
         { 
             TORTEVIO.JobAction missedAction = TORTEVIO.JobAction.IGNORE_MISS_FAIL;
@@ -207,13 +207,13 @@ namespace Maestro.Handlers
                 // The result of the doMissFailJobs call does not affect this return value.
                 if( failedAction == TORTEVIO.JobAction.DO_MISS_FAIL
                     || missedAction == TORTEVIO.JobAction.DO_MISS_FAIL)
-                    return 8;
+                    return ReturnValues.RUN_MISSED_FAILED_JOBS;
                 else
-                    return 9;
+                    return ReturnValues.IGNORE_JOBS;
             }
 			catch(System.Exception)
 			{
-                return 0;
+                return ReturnValues.FAIL;
 			}
 			finally
 			{
