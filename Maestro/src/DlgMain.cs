@@ -336,8 +336,7 @@ namespace Maestro
 				if(ret != 0)
 					throw new Exception(Utility.GetString("#log_load_settings_failed"));
 
-				string strLoadMessage = Utility.GetString("#msgSettingsLoaded");
-				Utility.LogMessage(bVerbose, strLoadMessage);
+				Utility.LogMessage(bVerbose, Utility.GetString("#msgSettingsLoaded"));
 
 				CheckNewSettings();
 
@@ -507,13 +506,11 @@ namespace Maestro
 				int ret = settings.PowerSettings.load();
 				if(ret != 0)
 				{
-					string strLoadMessage = Utility.GetString("#msgErrLoadingSettings");
-					Utility.LogMessage(bVerbose, strLoadMessage);
+					Utility.LogMessage(bVerbose, Utility.GetString("#msgErrLoadingSettings"));
 					return;
 				}
 
-				string strLoadMessage1 = Utility.GetString("#msgSettingsLoaded");
-				Utility.LogMessage(bVerbose, strLoadMessage1);
+				Utility.LogMessage(bVerbose, Utility.GetString("#msgSettingsLoaded"));
 
 				CheckNewSettings();
 			}

@@ -70,13 +70,8 @@ namespace Maestro
         /// <returns>The resource string.</returns>
         public static string GetResourceString(string ResourceID)
         {
-            ResourceManager rm;
-
-            rm = GetResourceManager(ResourceID);
             // Throws if the ID is null or empty. A missing key gives null, not an error.
-            string sMessage = rm.GetString(ResourceID);
-
-            return sMessage;
+            return GetResourceManager(ResourceID).GetString(ResourceID);
         }
 
         /// <summary>
@@ -195,8 +190,7 @@ namespace Maestro
                 string s = GetString(message);
                 // Example: 3 March at 14:05 is written as "Mar3 2:05". Only a 12-hour clock is
                 // used and no year is included.
-                string format = "MMMd h':'mm";
-                string text = (DateTime.Now).ToString(format) + " " + s;
+                string text = (DateTime.Now).ToString(Const.sDateFormat) + " " + s;
 
                 // LogMessage requires CreateLog to have run first so that logFile is set. Writes
                 // are not synchronized between threads.

@@ -119,10 +119,8 @@ namespace Maestro.Handlers
 							Utility.LogMessage(Verbose, "#log_shutdown_registered");
 						}
 
-                        IntPtr retValue = IntPtr.Zero;
-                        
                         // A zero result to WM_QUERYENDSESSION asks Windows not to end the session.
-                        m.Result = retValue;                       
+                        m.Result = IntPtr.Zero;
                         Balloon.Invoke(BalloonStatus.PREVENT_SHUTDOWN);                      
                     }
                     else if (POWER_RESPONSE_OK == power_response_ok
@@ -145,10 +143,9 @@ namespace Maestro.Handlers
                     bool bSuspendRequested = false;
                     if( System.IntPtr.Size == 4 )
                     {
-                        IntPtr wparam = m.WParam;
                         // Only PBT_APMQUERYSUSPEND asks permission; other power events leave the
                         // response at ignore.
-                        bSuspendRequested = (wparam.ToInt32() == POWERBROADCAST_PERMISION_TO_SUSPEND_EVENT);
+                        bSuspendRequested = (m.WParam.ToInt32() == POWERBROADCAST_PERMISION_TO_SUSPEND_EVENT);
                     }
                     else
                     {
@@ -164,10 +161,8 @@ namespace Maestro.Handlers
                         {
                             // Powersetting setting prevents you from going to sleep.
 
-                            System.IntPtr retValue = (System.IntPtr)BROADCAST_QUERY_DENY;
-                            
                             // Returning BROADCAST_QUERY_DENY vetoes the suspend request.
-                            m.Result = retValue;                                                        
+                            m.Result = (System.IntPtr)BROADCAST_QUERY_DENY;
                         }
                     }
                     break;

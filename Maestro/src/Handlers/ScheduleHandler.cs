@@ -74,7 +74,7 @@ namespace Maestro.Handlers
 
                 //this is the way the Agent will wake up MAESTRO.
                 //All we do is wait for the event from the agent to set (Meaning there's a missed job)
-                if( !hAgentWantsAttention.Equals(null) && hAgentWantsAttention != 0)
+                if(hAgentWantsAttention != 0)
                 {
                     bAgentSaysToHandleEvents = false;
                     // A zero timeout polls without blocking the caller; WAIT_OBJECT_0 means the
