@@ -115,13 +115,13 @@ namespace Maestro
 				// Main silently, and so does any exception, which is only logged.
 				if(principal.IsInRole(WindowsBuiltInRole.Administrator) || principal.IsInRole(WindowsBuiltInRole.BackupOperator))
 				{
-					string productName = @"Local\73DE48F7-77FE-421a-877D-7B7F970675B3";
+					string mutexName = @"Local\73DE48F7-77FE-421a-877D-7B7F970675B3";
 					bool isCreated = false;
 
 					// The mutex is created already owned and lives in the Local namespace, so the
 					// single-instance check applies per session. When isCreated is false, another
 					// instance holds the name and this one exits without any UI.
-					singleton = new Mutex(true, productName, out isCreated);
+					singleton = new Mutex(true, mutexName, out isCreated);
 
 					if(isCreated)
 					{

@@ -119,8 +119,8 @@ namespace Maestro
                 return false;
             }
 
-            IPAddress thesAddress;
-            bool IPValid = IPAddress.TryParse(serverQueried, out thesAddress);
+            IPAddress parsedAddress;
+            bool IPValid = IPAddress.TryParse(serverQueried, out parsedAddress);
             if (!IPValid)
             {
                 return false;
